@@ -99,7 +99,7 @@ internal static class WeatheredStandardPlate
 
     internal static void Shutdown()
     {
-        if (harmony != null) harmony.UnpatchSelf();
+        if (harmony != null) harmony.UnpatchAll(harmony.Id);
     }
 
     private static Texture2D ReadTexture(string resource, bool linear)
@@ -284,7 +284,7 @@ internal static class WeatheredHalfplate
 
     internal static void Shutdown()
     {
-        if (harmony != null) harmony.UnpatchSelf();
+        if (harmony != null) harmony.UnpatchAll(harmony.Id);
     }
 
     private static void AfterPosition(VisualSlot __instance)

@@ -72,7 +72,7 @@ internal static class SuttonHooHelmet
     {
         // This removes only the patches under this Harmony ID, and the cached meshes and materials
         // stay in memory.
-        if (harmony != null) harmony.UnpatchSelf();
+        if (harmony != null) harmony.UnpatchAll(harmony.Id);
     }
     private static bool TryGetHelmetIcon(Item __0, ref Sprite __result)
     {
