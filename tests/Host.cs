@@ -28,6 +28,11 @@ public abstract class PluginTests
         return Array.ConvertAll(renderer.sharedMaterials, material => material.name);
     }
 
+    protected static string[] TextureNames(Material material, params string[] properties)
+    {
+        return Array.ConvertAll(properties, property => material.GetTexture(property).name);
+    }
+
     protected static T Single<T>(ItemVisual visual) where T : Component
     {
         return Assert.Single(visual.GetComponentsInChildren<T>(true));
