@@ -49,7 +49,7 @@ public class ArmorTests : PluginTests
         indices[indexCount - 1] = 1;
         body.SetTriangles(indices, 0);
         SkinnedMeshRenderer renderer = Single<SkinnedMeshRenderer>(
-            Worn(visual, body, StockVisuals.GetMaterial(stock), StockVisuals.GetMaterial("mat_cha_leather")));
+            StockVisuals.Worn(visual, body, StockVisuals.GetMaterial(stock), StockVisuals.GetMaterial("mat_cha_leather")));
         Assert.Same(body, renderer.sharedMesh);
         Assert.Equal(new[] { weathered, "mat_cha_leather" }, MaterialNames(renderer));
     }

@@ -62,15 +62,15 @@ public class HelmetTests : PluginTests
         Material plate = StockVisuals.GetMaterial("mat_cha_plateArmor");
         Mesh plateHelm = Helm("mdl_cha_plateArmorPlainHelm"), sallet = Helm("mdl_cha_plateArmorLightHelm"), elite = Helm("mdl_cha_plateArmorHelm");
         ItemVisual plateVisual = null;
-        string log = Logged(() => plateVisual = Worn("3100004_PlateHelmet_v", plateHelm, plate));
+        string log = Logged(() => plateVisual = StockVisuals.Worn("3100004_PlateHelmet_v", plateHelm, plate));
         Assert.Contains("[Warning", log);
         Assert.Contains("could not verify the donor head bind pose for item 3100004", log);
         Assert.Same(plateHelm, Single<SkinnedMeshRenderer>(plateVisual).sharedMesh);
-        SkinnedMeshRenderer salletRenderer = Single<SkinnedMeshRenderer>(Worn("3100007_HalfPlateHelmet_v", sallet, plate));
+        SkinnedMeshRenderer salletRenderer = Single<SkinnedMeshRenderer>(StockVisuals.Worn("3100007_HalfPlateHelmet_v", sallet, plate));
         Assert.Same(sallet, salletRenderer.sharedMesh);
         Assert.Null(salletRenderer.rootBone);
         // Without the horn material the elite helm keeps its mesh and its plate material.
-        SkinnedMeshRenderer eliteRenderer = Single<SkinnedMeshRenderer>(Worn("3100001_EliteKnightPlateHelmet_v", elite, plate));
+        SkinnedMeshRenderer eliteRenderer = Single<SkinnedMeshRenderer>(StockVisuals.Worn("3100001_EliteKnightPlateHelmet_v", elite, plate));
         Assert.Same(elite, eliteRenderer.sharedMesh);
         Assert.Equal(new[] { "mat_cha_plateArmor" }, MaterialNames(eliteRenderer));
     }

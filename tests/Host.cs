@@ -46,21 +46,6 @@ public abstract class PluginTests
         if (item) slot.PositionVisuals(item);
     }
 
-    // A worn visual named as the game names it, built from the given mesh and materials with the
-    // stock skeleton, its Awake run last as on spawning.
-    protected static ItemVisual Worn(string name, Mesh mesh, params Material[] materials)
-    {
-        GameObject part = new GameObject(mesh.name);
-        SkinnedMeshRenderer renderer = part.AddComponent<SkinnedMeshRenderer>();
-        renderer.sharedMesh = mesh;
-        renderer.sharedMaterials = materials;
-        renderer.bones = new Transform[StockVisuals.BoneCount];
-        for (int i = 0; i < renderer.bones.Length; i++) renderer.bones[i] = new GameObject("Bone" + i).transform;
-        GameObject visual = new GameObject(name);
-        part.transform.parent = visual.transform;
-        return visual.AddComponent<ArmorVisuals>();
-    }
-
     protected static string Logged(Action action)
     {
         TextWriter console = Console.Out;

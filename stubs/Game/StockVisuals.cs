@@ -62,13 +62,20 @@ public static class StockVisuals
         float headPoseY, bool dropped, params string[] materials)
     {
         if (dropped) return Build<ArmorVisuals>(id + "_" + name + "_v", Filter(mesh + "World", materials));
-        GameObject part = new GameObject(mesh);
+        return Worn(id + "_" + name + "_v", GetMesh(mesh, vertexCount, indexCount, materials.Length, true, headPoseY),
+            Materials(materials));
+    }
+
+    // A worn armor visual of the given name, its mesh skinned to a skeleton of BoneCount bones.
+    public static ArmorVisuals Worn(string name, Mesh mesh, params Material[] materials)
+    {
+        GameObject part = new GameObject(mesh.name);
         SkinnedMeshRenderer renderer = part.AddComponent<SkinnedMeshRenderer>();
-        renderer.sharedMesh = GetMesh(mesh, vertexCount, indexCount, materials.Length, true, headPoseY);
-        renderer.sharedMaterials = Materials(materials);
+        renderer.sharedMesh = mesh;
+        renderer.sharedMaterials = materials;
         renderer.bones = new Transform[BoneCount];
         for (int i = 0; i < BoneCount; i++) renderer.bones[i] = new GameObject("Bone" + i).transform;
-        return Build<ArmorVisuals>(id + "_" + name + "_v", part);
+        return Build<ArmorVisuals>(name, part);
     }
 
     private static GameObject Filter(string mesh, params string[] materials)
