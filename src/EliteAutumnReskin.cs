@@ -93,9 +93,9 @@ internal static class EliteAutumnReskin
     {
         int id = __instance.GetItemIDFromName();
         bool helmet = id == AltHelmId;
-        // Only ids 3100000 to 3100002 that CoolerPlateArmors.Enabled accepts go on. All others
-        // return untouched.
-        if (id < 3100000 || id > 3100002 || !CoolerPlateArmors.Enabled(id)) return;
+        // Only the alt helm and ids 3100000 to 3100002 that CoolerPlateArmors.Enabled accepts go
+        // on. All others return untouched.
+        if (!helmet && (id < 3100000 || id > 3100002 || !CoolerPlateArmors.Enabled(id))) return;
         // The stock helm takes the close helm mesh and its own materials, so it returns before the
         // plate recolor below.
         if (id == StockHelmId)

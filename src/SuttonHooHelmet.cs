@@ -76,7 +76,8 @@ internal static class SuttonHooHelmet
     }
     private static bool TryGetHelmetIcon(Item __0, ref Sprite __result)
     {
-        if (!__0 || __0.ItemID != PlateHelmetId || !CoolerPlateArmors.Enabled(PlateHelmetId)) return true;
+        if (!__0 || (__0.ItemID == PlateHelmetId ? !CoolerPlateArmors.Enabled(PlateHelmetId)
+            : __0.ItemID != ItemId && __0.ItemID != CloseHelmId)) return true;
         __result = __0.ItemID == PlateHelmetId ? plateIcon
             : __0.ItemID == CloseHelmId ? closeHelmIcon : suttonHooIcon;
         // A Harmony prefix that returns false skips the original method. If the icon failed to
@@ -86,7 +87,8 @@ internal static class SuttonHooHelmet
     private static void AfterVisualAwake(ItemVisual __instance)
     {
         int id = __instance.GetItemIDFromName();
-        if (id == PlateHelmetId && CoolerPlateArmors.Enabled(id)) ApplyVisual(__instance.gameObject, id);
+        if (id == PlateHelmetId ? CoolerPlateArmors.Enabled(id) : id == ItemId || id == CloseHelmId)
+            ApplyVisual(__instance.gameObject, id);
     }
     private static void AfterVisualPositioned(VisualSlot __instance)
     {

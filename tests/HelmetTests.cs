@@ -57,6 +57,26 @@ public class HelmetTests : PluginTests
     }
 
     [Fact]
+    public void TheAltHelmsTakeTheirOwnLooks()
+    {
+        // SideLoader's clones of the stock helms, renamed to the custom items' IDs.
+        ItemVisual close = StockVisuals.Spawn(3100004, false);
+        close.gameObject.name = "-847461_CloseHelm_v";
+        Equip(close);
+        SkinnedMeshRenderer closeRenderer = Single<SkinnedMeshRenderer>(close);
+        Assert.Equal("Knight Close Helm (equipped)", closeRenderer.sharedMesh.name);
+        Assert.Equal(new[] { "Close Helm Blackened Steel", "Close Helm Aged Brass" }, MaterialNames(closeRenderer));
+        Assert.Equal("Knight Close Helm", ResourcesPrefabManager.Instance.GetItemIcon(StockVisuals.CreateItem(-847461)).name);
+        Assert.Equal("Sutton Hoo Helmet", ResourcesPrefabManager.Instance.GetItemIcon(StockVisuals.CreateItem(-847460)).name);
+        ItemVisual alt = StockVisuals.Spawn(3100001, false);
+        alt.gameObject.name = "-847401_AltEliteHelm_v";
+        Equip(alt);
+        SkinnedMeshRenderer altRenderer = Single<SkinnedMeshRenderer>(alt);
+        Assert.Equal("mdl_cha_plateArmorHelm", altRenderer.sharedMesh.name);
+        Assert.Equal(new[] { "mat_cha_eliteAutumnHelm", "mat_cha_plateArmorHorns" }, MaterialNames(altRenderer));
+    }
+
+    [Fact]
     public void AHelmThatDoesNotFitIsLeftStock()
     {
         Material plate = StockVisuals.GetMaterial("mat_cha_plateArmor");
