@@ -30,9 +30,9 @@ internal static class SuttonHooHelmet
     private static Texture2D steelNormal;
     private static Sprite suttonHooIcon;
     private static Sprite closeHelmIcon;
-    private static Texture2D chestAlbedo;
-    private static Texture2D chestSurface;
-    private static Texture2D chestNormal;
+    private static Texture2D closeSteelAlbedo;
+    private static Texture2D closeSteelSurface;
+    private static Texture2D closeSteelNormal;
     private static Texture2D closeBrassAlbedo;
     private static Texture2D closeBrassSurface;
     private static Harmony harmony;
@@ -44,9 +44,9 @@ internal static class SuttonHooHelmet
         brassAlbedo = ReadTexture("PlateTrimAlbedo", false);
         brassSurface = ReadTexture("PlateTrimSurface", true);
         steelNormal = ReadTexture("PittedSteelNormal", true);
-        chestAlbedo = ReadTexture("CloseHelmSteelAlbedo", false);
-        chestSurface = ReadTexture("CloseHelmSteelSurface", true);
-        chestNormal = ReadTexture("CloseHelmPittedNormal", true);
+        closeSteelAlbedo = ReadTexture("CloseHelmSteelAlbedo", false);
+        closeSteelSurface = ReadTexture("CloseHelmSteelSurface", true);
+        closeSteelNormal = ReadTexture("CloseHelmPittedNormal", true);
         closeBrassAlbedo = ReadTexture("CloseHelmBrassAlbedo", false);
         closeBrassSurface = ReadTexture("CloseHelmBrassSurface", true);
         suttonHooIcon = ReadIcon("SuttonHooIcon", "Sutton Hoo Helmet");
@@ -99,7 +99,7 @@ internal static class SuttonHooHelmet
         bool close = id == CloseHelmId;
         bool plate = id == PlateHelmetId;
         string source = id == ItemId ? "mdl_cha_blueSandHelm" : "mdl_cha_plateArmorPlainHelm";
-        Dictionary<Mesh, Mesh> sourceSet = close ? CloseEquippedMeshes : EquippedMeshes;
+        Dictionary<Mesh, Mesh> meshes = close ? CloseEquippedMeshes : EquippedMeshes;
         foreach (SkinnedMeshRenderer renderer in visual.GetComponentsInChildren<SkinnedMeshRenderer>(true))
         {
             Mesh donor = renderer.sharedMesh;
@@ -109,7 +109,7 @@ internal static class SuttonHooHelmet
                 || !renderer.sharedMaterial) continue;
             Mesh equipped;
             // There is one built mesh per donor mesh, shared by every visual that uses that donor.
-            if (!sourceSet.TryGetValue(donor, out equipped))
+            if (!meshes.TryGetValue(donor, out equipped))
             {
                 Matrix4x4[] bindPoses = donor.bindposes;
                 // Only a donor whose head bind pose has this vertical offset, within 0.01, gets
@@ -121,7 +121,7 @@ internal static class SuttonHooHelmet
                     continue;
                 }
                 equipped = ReadMesh(bindPoses, id);
-                sourceSet.Add(donor, equipped);
+                meshes.Add(donor, equipped);
                 log.LogInfo("Prepared " + equipped.name + " for item " + id + ".");
             }
             // The finish arrays hold one material for the plate helmet and two for the others,
@@ -157,18 +157,18 @@ internal static class SuttonHooHelmet
         bool plate = id == PlateHelmetId;
         Material[] result;
         // Each distinct donor material gets its own cached clones.
-        Dictionary<Material, Material[]> sourceSet = plate ? DonorFinishes : close ? CloseFinishes : Finishes;
-        if (!sourceSet.TryGetValue(donor, out result))
+        Dictionary<Material, Material[]> finishes = plate ? DonorFinishes : close ? CloseFinishes : Finishes;
+        if (!finishes.TryGetValue(donor, out result))
         {
             result = plate
                 ? new[] { FinishMaterial(donor, "Full Plate Black Steel and Bronze", donorAlbedo, donorSurface, donorNormal) }
                 : new[] {
-                    close ? FinishMaterial(donor, "Close Helm Blackened Steel", chestAlbedo, chestSurface, chestNormal)
+                    close ? FinishMaterial(donor, "Close Helm Blackened Steel", closeSteelAlbedo, closeSteelSurface, closeSteelNormal)
                           : FinishMaterial(donor, "Sutton Hoo Blackened Iron", steelAlbedo, steelSurface, steelNormal),
-                    close ? FinishMaterial(donor, "Close Helm Aged Brass", closeBrassAlbedo, closeBrassSurface, chestNormal)
+                    close ? FinishMaterial(donor, "Close Helm Aged Brass", closeBrassAlbedo, closeBrassSurface, closeSteelNormal)
                           : FinishMaterial(donor, "Sutton Hoo Dull Brass", brassAlbedo, brassSurface, steelNormal)
                 };
-            sourceSet.Add(donor, result);
+            finishes.Add(donor, result);
         }
         return result;
     }
