@@ -552,7 +552,7 @@ internal static class WeatheredHalfplate
                 for (int i = 0; i < count; i++) vertices[i] -= contactProbe;
             }
             int[] salletIndices = ReadIndices(reader, reader.ReadInt32());
-            int[] mailIndices = ReadIndices(reader, reader.ReadInt32());
+            int[] clothIndices = ReadIndices(reader, reader.ReadInt32());
             if (stream.Position != stream.Length)
                 throw new InvalidDataException("Unexpected sallet index data.");
             Mesh mesh = new Mesh();
@@ -569,7 +569,7 @@ internal static class WeatheredHalfplate
             }
             mesh.subMeshCount = 2;
             mesh.SetTriangles(salletIndices, 0, false);
-            mesh.SetTriangles(mailIndices, 1, false);
+            mesh.SetTriangles(clothIndices, 1, false);
             // The triangles were set without bounds, so bounds are computed once here.
             mesh.RecalculateBounds();
             // Tangents are needed for the normal map enabled through _NORMALMAP.
