@@ -117,7 +117,7 @@ internal static class EliteAutumnReskin
                 if (!material) continue;
                 // Instanced copies carry Unity's " (Instance)" suffix, so both names count as the
                 // stock plate.
-                if (material.name != PlateMaterial && material.name != "mat_cha_plateArmor (Instance)") continue;
+                if (material.name != PlateMaterial && material.name != PlateMaterial + " (Instance)") continue;
                 Material replacement;
                 // Keyed by source material, so every visual shares one replacement instead of
                 // creating a new Material on each Awake.
